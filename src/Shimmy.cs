@@ -408,7 +408,7 @@ namespace SimpleLPR2
 				String sCodeBase = System.Reflection.Assembly.GetExecutingAssembly().CodeBase;
 				if(sCodeBase.StartsWith("file://"))
 				{
-					sCodeBase = sCodeBase.Remove(0, 8);
+					sCodeBase = new Uri(sCodeBase).LocalPath;
 				}
 				
 				String sFolder = System.IO.Path.GetDirectoryName(sCodeBase);
