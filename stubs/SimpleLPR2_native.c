@@ -378,13 +378,13 @@ void *SIMPLELPR_Candidates_candidate_get(void *hCandidates, uint32_t id)
 
 /* Fills in a line's text, confidence, background and country, and adds it to cds; a line with
    no element is dropped. */
-static void finish_line(Processor *p, Candidates *cds, Candidate *cd, const uint8_t *grey, uint32_t width)
+static void finish_line(Processor *p, Candidates *cds, Candidate *cd, const uint8_t *grey, uint32_t width, uint32_t height)
 {
 	uint32_t i;
-	int best = -1, x, y;
+	int best = -1, x, y, grow, x0, y0, x1, y1;
 	float bestWeight = 0, sum = 0;
 	int32_t left = INT32_MAX, top = INT32_MAX, right = 0, bottom = 0;
-	double grey_sum = 0;
+	double grey_sum = 0, count = 0;
 
 	if (cd->n == 0) {
 		candidate_destroy(&cd->o);
@@ -403,11 +403,22 @@ static void finish_line(Processor *p, Candidates *cds, Candidate *cd, const uint
 	cd->text[cd->n] = 0;
 	cd->confidence = sum / cd->n;
 
-	for (y = top; y < bottom; y++) {
-		for (x = left; x < right; x++)
-			grey_sum += grey[(size_t)y * width + x];
+	/* The background is judged from the pixels around the line: its box grown by a quarter of its
+	   height on every side, clipped to the image, less the box itself. */
+	grow = (bottom - top) / 4;
+	x0 = left - grow > 0 ? left - grow : 0;
+	y0 = top - grow > 0 ? top - grow : 0;
+	x1 = right + grow < (int)width ? right + grow : (int)width;
+	y1 = bottom + grow < (int)height ? bottom + grow : (int)height;
+	for (y = y0; y < y1; y++) {
+		for (x = x0; x < x1; x++) {
+			if (y < top || y >= bottom || x < left || x >= right) {
+				grey_sum += grey[(size_t)y * width + x];
+				count++;
+			}
+		}
 	}
-	cd->bright = (right > left && bottom > top && grey_sum / ((double)(right - left) * (bottom - top)) > 127) ? 1 : 0;
+	cd->bright = (count > 0 && grey_sum / count > 127) ? 1 : 0;
 
 	for (i = 0; i < NCOUNTRIES; i++) {
 		if (p->c.realized[i] > bestWeight) {
@@ -459,7 +470,7 @@ static void *analyze_grey(Processor *p, uint8_t *grey, uint32_t width, uint32_t 
 				continue;
 			if (!cd || TessPageIteratorIsAtBeginningOf(pit, RIL_TEXTLINE)) {
 				if (cd)
-					finish_line(p, cds, cd, grey, width);
+					finish_line(p, cds, cd, grey, width, height);
 				cd = new_line(p->eng);
 			}
 			if (TessPageIteratorBoundingBox(pit, RIL_SYMBOL, &l, &t, &r, &b) && (uint32_t)(b - t) <= maxCharHeight) {
@@ -472,7 +483,7 @@ static void *analyze_grey(Processor *p, uint8_t *grey, uint32_t width, uint32_t 
 			TessDeleteText(sym);
 		} while (TessResultIteratorNext(it, RIL_SYMBOL));
 		if (cd)
-			finish_line(p, cds, cd, grey, width);
+			finish_line(p, cds, cd, grey, width, height);
 		TessResultIteratorDelete(it);
 	}
 	TessBaseAPIClear(p->api);

@@ -207,6 +207,23 @@ namespace SimpleLPR2.Tests
 
                 Exception ex = Assert.Throws<Exception>(() => proc.analyze(argb, MaxCharHeight));
                 Assert.Equal("Unsupported pixel format: Format32bppArgb", ex.Message);
+
+                // Dense bold letters cover about half of their own box: the background is judged around it.
+                using (Bitmap dense = Plate("HR58PLN"))
+                {
+                    Assert.True(proc.analyze(dense, MaxCharHeight)[0].brightBackground);
+                    for (int y = 0; y < dense.Height; ++y)
+                    {
+                        for (int x = 0; x < dense.Width; ++x)
+                        {
+                            Color c = dense.GetPixel(x, y);
+                            dense.SetPixel(x, y, Color.FromArgb(255 - c.R, 255 - c.G, 255 - c.B));
+                        }
+                    }
+                    List<Candidate> cds = proc.analyze(dense, MaxCharHeight);
+                    Assert.Equal("HR58PLN", Texts(cds));
+                    Assert.False(cds[0].brightBackground);
+                }
             }
         }
 
