@@ -41,7 +41,7 @@ namespace SimpleLPR2
 			public Int32 height;
 		}
 
-		[StructLayout(LayoutKind.Sequential, Pack=8)]
+		[StructLayout(LayoutKind.Sequential, Pack=8, CharSet=CharSet.Unicode)]
 		public struct SIMPLELPR_Element
 		{
 			/// <summary>
@@ -52,8 +52,8 @@ namespace SimpleLPR2
 			public float fConfidence;
 			public SIMPLELPR_Rect boundingBox;
 			/// <summary>
-			/// Char marshals here as a single character in the struct field, and its width must
-			/// match the native glyph type for the struct size to agree.
+			/// Char marshals here as the native UTF-16 glyph, two bytes wide, since the struct is
+			/// Unicode; its width must match the native glyph type for the struct size to agree.
 			/// </summary>
 			public Char glyph;
 		}

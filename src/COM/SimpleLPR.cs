@@ -18,11 +18,15 @@ namespace SimpleLPR2.COM
       SimpleLPR2.ISimpleLPR _lpr;
 
       /// <summary>
-      /// Shared by Dispose and the finalizer; the engine may be disposed twice if both run.
+      /// Shared by Dispose and the finalizer; the engine may be disposed twice if both run. The
+      /// engine is null when setup threw in the constructor, and the finalizer still runs then.
       /// </summary>
       private void cleanup()
       {
-         _lpr.Dispose();
+         if (_lpr != null)
+         {
+            _lpr.Dispose();
+         }
       }
 
       public void Dispose()
