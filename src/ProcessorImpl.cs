@@ -59,23 +59,23 @@ namespace SimpleLPR2
         /// </summary>
         private void cvt(IntPtr hCds, List<Candidate> cds)
         {
-            uint i = _shimmy.Candidates_numCandidates_get(hCds);
-            for (uint i2 = 0; i2 < i; ++i2)
+            uint numCandidates = _shimmy.Candidates_numCandidates_get(hCds);
+            for (uint i = 0; i < numCandidates; ++i)
             {
-                IntPtr candidate = _shimmy.Candidates_candidate_get(hCds, i2);
+                IntPtr hCandidate = _shimmy.Candidates_candidate_get(hCds, i);
                 Candidate cd;
-                cd.text = _shimmy.Candidate_text_get(candidate);
-                cd.country = _shimmy.Candidate_country_get(candidate);
-                cd.confidence = _shimmy.Candidate_confidence_get(candidate);
+                cd.text = _shimmy.Candidate_text_get(hCandidate);
+                cd.country = _shimmy.Candidate_country_get(hCandidate);
+                cd.confidence = _shimmy.Candidate_confidence_get(hCandidate);
                 // The native flag is numeric; any positive value counts as a bright background.
-                cd.brightBackground = _shimmy.Candidate_brightBackground_get(candidate) > 0;
+                cd.brightBackground = _shimmy.Candidate_brightBackground_get(hCandidate) > 0;
                 cd.elements = new List<Element>();
 
-                uint j = _shimmy.Candidate_numElements_get(candidate);
-                for (uint j2 = 0; j2 < j; ++j2)
+                uint numElements = _shimmy.Candidate_numElements_get(hCandidate);
+                for (uint j = 0; j < numElements; ++j)
                 {
                     Shimmy.SIMPLELPR_Element element;
-                    _shimmy.Candidate_element_get(candidate, j2, out element);
+                    _shimmy.Candidate_element_get(hCandidate, j, out element);
                     Element el;
                     el.glyph = element.glyph;
                     el.confidence = element.fConfidence;
@@ -90,7 +90,7 @@ namespace SimpleLPR2
                 }
 
                 // Each element is copied out before the candidate handle is released.
-                _shimmy.ReferenceCounted_release(candidate);
+                _shimmy.ReferenceCounted_release(hCandidate);
 
                 cds.Add(cd);
             }
